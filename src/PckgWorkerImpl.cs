@@ -248,7 +248,7 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
             #endregion
 
             // ShowDialog blocks until the dialog closes itself when the worker completes; failures
-            // inside the worker are logged by the dialog and not rethrown here.
+            // inside the worker are logged by the dialog and rethrown here after it closes.
             var dialog = new PckgHlpProgressDlg(helpPackageFile, targetDirectory, PackageProcessingType.Open);
 
             // If no owner was provided, the dialog will be displayed in the center of the main screen
@@ -267,6 +267,10 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
                 dialog.Topmost = true;
             }
             dialog.ShowDialog();
+            if (dialog.ExceptionThrown != null)
+            {
+                throw dialog.ExceptionThrown;
+            }
         }
         /// <summary>
         /// Applies the key byte by byte, so running it twice gives back the input.
