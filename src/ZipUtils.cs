@@ -142,9 +142,9 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
 			ListAllFilesInDir(dir, list);
 			foreach (var entry in list)
 			{
-				// Cutting the root path's length leaves the subfolder, such as "\sub" for a file
-				// in dir\sub; files in the root get an empty string.
-				string relative_dir_path = Path.GetDirectoryName(entry.FileName).Substring(dir.Length);
+				// Cutting the root path's length, without a trailing separator, leaves the subfolder,
+				// such as "\sub" for a file in dir\sub; files in the root get an empty string.
+				string relative_dir_path = Path.GetDirectoryName(entry.FileName).Substring(dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length);
 				entry.ArchivePath = relative_dir_path;
 			}
 			return list;

@@ -102,6 +102,12 @@ namespace ATI.ACE.PCKGHLP.Foundation.Tests
             Assert.Equal(100, progress.Last());
             Assert.Equal(ListRelative(source), ListRelative(target));
             Assert.Equal(new[] { "help.enc" }, Directory.GetFiles(Path.GetDirectoryName(package)).Select(Path.GetFileName));
+
+            // the source folder given with a trailing separator
+            var target2 = Directory.CreateDirectory(Path.Combine(Dir_, "target2")).FullName;
+            PckgWorker.CreateFile(source + Path.DirectorySeparatorChar, package, null);
+            PckgWorker.OpenFile(package, target2, null);
+            Assert.Equal(ListRelative(source), ListRelative(target2));
         }
 
         [Fact]
