@@ -97,7 +97,7 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
 					}
 
 					// The entry name is the archive folder plus the bare file name.
-					var name_part = Path.GetFileName(Path.GetFileName(entry.FileName));
+					var name_part = Path.GetFileName(entry.FileName);
 					
 					ZipEntry zipEntry = new ZipEntry(Path.Combine(entry.ArchivePath, name_part));
 					zipEntry.DateTime = DateTime.Now;
@@ -144,8 +144,7 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
 			{
 				// Cutting the root path's length, without a trailing separator, leaves the subfolder,
 				// such as "\sub" for a file in dir\sub; files in the root get an empty string.
-				string relative_dir_path = Path.GetDirectoryName(entry.FileName).Substring(dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length);
-				entry.ArchivePath = relative_dir_path;
+				entry.ArchivePath = Path.GetDirectoryName(entry.FileName).Substring(dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length);
 			}
 			return list;
 		}
