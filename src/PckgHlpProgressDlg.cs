@@ -83,7 +83,7 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
             }
             else
             {
-                Double change = Convert.ToDouble(e.ProgressPercentage);
+                Double change = e.ProgressPercentage;
                 // Values are clamped to the bar range of 0 to 100.
                 if (change < myProgressBar.Minimum)
                     change = myProgressBar.Minimum;

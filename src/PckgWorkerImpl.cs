@@ -82,7 +82,7 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
             string path = null;
             if (!languageCode.Equals("en-US", StringComparison.InvariantCultureIgnoreCase))
             {
-                path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Fabrikam\\ACE\\Help\\en-US";
+                path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Fabrikam\\ACE\\Help\\en-US";
 
                 // An existing folder counts as installed help; the catch below deletes a
                 // half-filled folder so the next call retries the unpack.
@@ -95,7 +95,7 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
                     if (helpPckgLocationEnglish == "")
                     {
                         pck_file_name = @"..\Help\en-US\helpen-US.enc";
-                        pck_file_name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), pck_file_name);
+                        pck_file_name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pck_file_name);
                     }
                     else
                     {
@@ -136,7 +136,7 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
                 }
             }
             // For en-US this is the only pass, since the English block above is skipped.
-            path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Fabrikam\\ACE\\Help\\" + languageCode;
+            path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Fabrikam\\ACE\\Help\\" + languageCode;
             if (!Directory.Exists(path))
             {
                 string pck_file_name = null;
@@ -144,7 +144,7 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
                 if (helpPckgLocation == "")
                 {
                     pck_file_name = @"..\Help\" + languageCode + "\\help" + languageCode + ".enc";
-                    pck_file_name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), pck_file_name);
+                    pck_file_name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pck_file_name);
                 }
                 else
                 {
@@ -201,8 +201,8 @@ namespace ATI.ACE.PCKGHLP.Foundation.Implementation
         {
             try
             {
-                string html_help_path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Fabrikam\\ACE\\Help\\" + languageCode + "\\";
-                string html_help_path_en_US = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Fabrikam\\ACE\\Help\\" + "en-US" + "\\";
+                string html_help_path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Fabrikam\\ACE\\Help\\" + languageCode + "\\";
+                string html_help_path_en_US = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Fabrikam\\ACE\\Help\\" + "en-US" + "\\";
 
                 var helpfile_local_lang = html_help_path + helpURL + ".html";
                 var helpfile_en_US = html_help_path_en_US + helpURL + ".html";
